@@ -164,7 +164,8 @@ public class JobTests
         float age = Terrain.m_Particles[5].m_Age;
         Terrain.m_Particles[5].m_Age = -1;
         var particle = Assert.Single(Frame("", "Particle.compute"));
-        Assert.Equal(("CSMain", 65536, 1, 1), (particle.kernel, particle.x, particle.y, particle.z));
+        // 64 threads a group: all 65,536 particles in 1,024 groups, under the 65,535 a dispatch may have.
+        Assert.Equal(("CSMain", 1024, 1, 1), (particle.kernel, particle.x, particle.y, particle.z));
         Assert.Equal(60f, particle.floats["cPatricleAgeMax"]);
         Assert.Equal(age, Terrain.m_Particles[5].m_Age);
     }

@@ -351,7 +351,7 @@ public class TextureUpdate : MonoBehaviour
         _compute_shader.SetFloat("cParticleStep", cParticleStep);
         _compute_shader.SetFloat("cResorusionRatio", cResorusionRatio);
 
-        _compute_shader.Dispatch(_shader_kanel, cParticleMax, 1, 1);
+        _compute_shader.Dispatch(_shader_kanel, cParticleMax / 64, 1, 1);
 
         //データを受け取る
         _particleBuffer.GetData(m_Particles);
