@@ -51,7 +51,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J1_KeysMoveAndMouseTurnsTheCamera()
+    public void KeysMoveAndMouseTurnsTheCamera()
     {
         var camera = m_Scene.m_Camera.transform;
         var move = m_Scene.m_Camera.GetComponent<CameraMove>();
@@ -75,7 +75,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_StartBuildsTheSlopeParticlesSourcesAndMaterials()
+    public void StartBuildsTheSlopeParticlesSourcesAndMaterials()
     {
         AssertStartingSlope(Read(Terrain.m_RenderTexture));
         Assert.Equal(65536, Terrain.m_Particles.Length);
@@ -95,7 +95,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_CursorFollowsTheMouseTurnedByTheCamera()
+    public void CursorFollowsTheMouseTurnedByTheCamera()
     {
         m_Scene.m_Camera.transform.localEulerAngles = new Vector3(45, 90, 0);
         Frame("mouse=1024,384 wheel=1");
@@ -110,7 +110,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_MouseButtonsRaiseLowerAndPourAtTheCursor()
+    public void MouseButtonsRaiseLowerAndPourAtTheCursor()
     {
         foreach (var (button, radius, height, water) in new[] { ("Mouse0", 0.05f, 0.00125f, 0f), ("Mouse1", 0.05f, -0.00125f, 0f), ("Mouse2", 0.015f, 0f, 0.01f) })
         {
@@ -123,7 +123,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_Key1AddsASourceAtTheCursorAndKey2RemovesAll()
+    public void Key1AddsASourceAtTheCursorAndKey2RemovesAll()
     {
         var sources = Frame("mouse=300,200 Alpha1", "AddTextureHeight.compute");
         Assert.Equal(10, sources.Length);
@@ -138,7 +138,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_FlowKernelsRunInOrderSwapSpeedBuffersAndEvaporate()
+    public void FlowKernelsRunInOrderSwapSpeedBuffersAndEvaporate()
     {
         var before = Terrain.m_RenderSpeedTexture;
         var flow = Frame("", "Flow.compute");
@@ -159,7 +159,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_ParticlesAreDispatchedAndReadBack()
+    public void ParticlesAreDispatchedAndReadBack()
     {
         float age = Terrain.m_Particles[5].m_Age;
         Terrain.m_Particles[5].m_Age = -1;
@@ -171,7 +171,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J8_Key4ResetsTheGroundAndTheSources()
+    public void Key4ResetsTheGroundAndTheSources()
     {
         var raised = new Texture2D(512, 512, TextureFormat.RGBAFloat, false);
         raised.SetPixels(Read(Terrain.m_RenderTexture).Select(c => new Color(c.r + 1, 0.5f, 0, 1)).ToArray());
@@ -184,7 +184,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J9_F1TogglesTheHelpAndEscapeQuits()
+    public void F1TogglesTheHelpAndEscapeQuits()
     {
         Frame("F1");
         Assert.False(m_Scene.m_HelpText.active);
